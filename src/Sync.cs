@@ -65,7 +65,7 @@ namespace Lannoro.Client
 				return Result.ConnectionFailed;
 			}
 
-			int currentFileProgress;	// ranging from 0 to 100 for the current file
+			int currentFileProgress;	// 0-based number of the task under way
 			string currentFileName;		// name of current task
 			// GetProgress returns true when the queue is finished, hence the negation.
 			bool isWorkLeft = !syncQueue.GetProgress(out currentFileProgress, out currentFileName);
@@ -496,8 +496,8 @@ namespace Lannoro.Client
 			}
 			numberOfFilesDownloading = taskQueue.Count;
 			syncQueue = new FileDownloaderQueue(taskQueue);
-			// Subscribed after construction. Downloads that complete before this line would not be
-			// forwarded.
+			// Subscribed after construction. The queue raises its events from GetProgress, in
+			// Tick, so none is missed.
 			syncQueue.OnFileDownloaded += syncQueue_OnFileDownloaded;
 		}
 
