@@ -27,7 +27,10 @@ namespace Lannoro.Client
                 lock (gate)
                 {
                     if (aborted)
-                        throw new WebException("Aborted", WebExceptionStatus.RequestCanceled);
+                    {
+                        result.result = Result.Aborted;
+                        return;
+                    }
                     request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(Config.WhiteListUrl), result.task.task.url));
                 }
                 using (var response = (HttpWebResponse)request.GetResponse())

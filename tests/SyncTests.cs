@@ -33,7 +33,7 @@ namespace Lannoro.Client.Tests
 
             // the downloads lie where FindFilesOnDisk finds them
             var found = new Scenario(null) { scenarioFilename = "Case.scn", materialFilename = "Case.material.xml", guid = guid.ToString() };
-            found.FindFilesOnDisk(null, null);
+            found.FindFilesOnDisk(Config.Get(null).ScenarioFolder(), Config.Get(null).MaterialFolder());
             found.LoadRevisionFromHeader();
             Assert.Equal(1, found.revisionInHeader);
             Assert.Equal("material", File.ReadAllText(found.materialFilenameOnDisk));
