@@ -19,6 +19,9 @@ namespace Lannoro.Client
         HttpWebRequest request;
         bool aborted;
 
+        // 0 to 100: the part of the body read so far, where the server gives its length
+        public volatile int progress;
+
         // fills in the result of its task: the body and status code, also of an error answer
         public void Download(FileDownloaderQueue.DownloadResult result)
         {
@@ -61,13 +64,20 @@ namespace Lannoro.Client
             }
         }
 
-        static void ReadResponse(HttpWebResponse response, FileDownloaderQueue.DownloadResult result)
+        void ReadResponse(HttpWebResponse response, FileDownloaderQueue.DownloadResult result)
         {
             result.statusCode = response.StatusCode;
             using (var body = response.GetResponseStream())
             using (var content = new MemoryStream())
             {
-                body.CopyTo(content);
+                var buffer = new byte[81920];
+                int read;
+                while ((read = body.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    content.Write(buffer, 0, read);
+                    if (response.ContentLength > 0)
+                        progress = (int)(100 * content.Length / response.ContentLength);
+                }
                 result.content = content.ToArray();
             }
         }

@@ -70,21 +70,24 @@ namespace Lannoro.Client
                     }
                 }
                 lock (gate)
+                {
                     results.Add(result);
+                    current = null;
+                }
             }
             lock (gate)
                 finished = true;
         }
 
-        // true once every task has finished. currentFileProgress is the 0-based number of the
-        // task under way, currentFileName its taskName.
+        // true once every task has finished. currentFileProgress is the part of the task under
+        // way that has been read, from 0 to 100, currentFileName its taskName.
         public bool GetProgress(out int currentFileProgress, out string currentFileName)
         {
             List<DownloadResult> newlyFinished;
             bool done;
             lock (gate)
             {
-                currentFileProgress = results.Count;
+                currentFileProgress = current != null ? current.progress : 0;
                 currentFileName = results.Count < tasks.Count ? tasks[results.Count].taskName : "";
                 newlyFinished = results.GetRange(reported, results.Count - reported);
                 reported = results.Count;

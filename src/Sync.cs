@@ -25,6 +25,7 @@ namespace Lannoro.Client
 		FileDownloaderQueue syncQueue = null;		// not null when a synchronization is active
 		bool isDownloadingWhitelist;				// not valid when 'syncQueue' is null
 		int numberOfFilesDownloading;				// including the whitelist
+		int numberOfFilesDownloaded;				// finished downloads of the current queue
 
 		#endregion // Data members
 
@@ -65,7 +66,7 @@ namespace Lannoro.Client
 				return Result.ConnectionFailed;
 			}
 
-			int currentFileProgress;	// 0-based number of the task under way
+			int currentFileProgress;	// ranging from 0 to 100 for the current file
 			string currentFileName;		// name of current task
 			// GetProgress returns true when the queue is finished, hence the negation.
 			bool isWorkLeft = !syncQueue.GetProgress(out currentFileProgress, out currentFileName);
@@ -201,7 +202,7 @@ namespace Lannoro.Client
 				if (isWorkLeft)
 				{
 					// Approximate current progress. This is a little crude but gives a sort of useful linear progress feel.
-					progress = (int)(100.0 * (currentFileProgress + 1.0) / (numberOfFilesDownloading + 1));
+					progress = (int)(100.0 * (numberOfFilesDownloaded + 1 + currentFileProgress / 100.0) / (numberOfFilesDownloading + 1));
 					currentFile = currentFileName;
 				}
 				else
@@ -495,6 +496,7 @@ namespace Lannoro.Client
 				}
 			}
 			numberOfFilesDownloading = taskQueue.Count;
+			numberOfFilesDownloaded = 0;
 			syncQueue = new FileDownloaderQueue(taskQueue);
 			// Subscribed after construction. The queue raises its events from GetProgress, in
 			// Tick, so none is missed.
@@ -508,6 +510,7 @@ namespace Lannoro.Client
 
 		void syncQueue_OnFileDownloaded(object sender, FileDownloadEventArg e)
 		{
+			numberOfFilesDownloaded++;
 			if(OnFileDownloaded != null)
 				OnFileDownloaded(this, e);
 		}

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Threading;
 using Xunit;
 
 namespace Lannoro.Client.Tests
@@ -37,6 +41,49 @@ namespace Lannoro.Client.Tests
             found.LoadRevisionFromHeader();
             Assert.Equal(1, found.revisionInHeader);
             Assert.Equal("material", File.ReadAllText(found.materialFilenameOnDisk));
+        }
+
+        [Fact]
+        public void ProgressCountsThePartOfTheCurrentFileAlreadyRead()
+        {
+            // the scenario comes from the test's own listener, which sends half of it and waits
+            string prefix = "http://127.0.0.1:" + Place.FreePort() + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            var rest = new ManualResetEvent(false);
+            listener.BeginGetContext(ar =>
+            {
+                var response = listener.EndGetContext(ar).Response;
+                response.ContentLength64 = 2;
+                response.OutputStream.Write(new byte[] { 1 }, 0, 1);
+                rest.WaitOne();
+                response.OutputStream.Write(new byte[] { 2 }, 0, 1);
+                response.Close();
+            }, null);
+            place.Server.Grant(Place.Device, String.Format(
+                "<scenario guid=\"{0}\" revision=\"1\" license_id=\"18\" name=\"Case\">" +
+                "<file type=\"scenario\" url=\"{1}half\" zipname=\"{0}.scn\" filename=\"Case.scn\" /></scenario>", guid, prefix));
+            var sync = new Sync();
+            sync.Start(names => SyncAnswer.Confirm, names => SyncAnswer.Confirm);
+            var clock = Stopwatch.StartNew();
+            int progress;
+            string currentFile;
+            List<string> failedScenarios;
+
+            // the whitelist, the acknowledgement and half the scenario: 2.5 of 3 files
+            while (sync.Tick(out progress, out currentFile, out failedScenarios) == Result.SyncInProgress && progress != 83)
+            {
+                Assert.InRange(progress, 0, 100);
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), "progress never showed the half-read file");
+                Thread.Sleep(10);
+            }
+            Assert.Equal("Case.scn", currentFile);
+            rest.Set();
+            while (sync.Tick(out progress, out currentFile, out failedScenarios) == Result.SyncInProgress)
+                Thread.Sleep(10);
+            listener.Close();
+            Assert.Empty(failedScenarios);
         }
 
         [Theory]
