@@ -80,7 +80,8 @@ namespace Lannoro.Client.Tests
         public WhitelistSyncArgs whitelistUpdated;
         public List<FileDownloaderQueue.DownloadResult> finished = new List<FileDownloaderQueue.DownloadResult>();
 
-        public SyncRun(SyncAnswer update = SyncAnswer.Confirm, SyncAnswer download = SyncAnswer.Confirm)
+        // tick, when given, is told each progress and current file while the sync runs
+        public SyncRun(SyncAnswer update = SyncAnswer.Confirm, SyncAnswer download = SyncAnswer.Confirm, Action<int, string> tick = null)
         {
             var sync = new Sync();
             sync.OnWhitelistUpdated += (sender, e) => whitelistUpdated = e;
@@ -93,6 +94,8 @@ namespace Lannoro.Client.Tests
             while ((result = sync.Tick(out progress, out currentFile, out failedScenarios)) == Result.SyncInProgress)
             {
                 Assert.InRange(progress, 0, 100);
+                if (tick != null)
+                    tick(progress, currentFile);
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "the sync did not end");
                 Thread.Sleep(10);
             }

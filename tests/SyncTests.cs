@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Threading;
@@ -64,26 +62,24 @@ namespace Lannoro.Client.Tests
             place.Server.Grant(Place.Device, String.Format(
                 "<scenario guid=\"{0}\" revision=\"1\" license_id=\"18\" name=\"Case\">" +
                 "<file type=\"scenario\" url=\"{1}half\" zipname=\"{0}.scn\" filename=\"Case.scn\" /></scenario>", guid, prefix));
-            var sync = new Sync();
-            sync.Start(names => SyncAnswer.Confirm, names => SyncAnswer.Confirm);
-            var clock = Stopwatch.StartNew();
-            int progress;
-            string currentFile;
-            List<string> failedScenarios;
+            int halfShown = 0;
+
+            // the rest is sent once progress has moved past the start of the scenario
+            var run = new SyncRun(tick: (progress, currentFile) =>
+            {
+                if (halfShown == 0 && currentFile == "Case.scn" && progress > 66)
+                {
+                    halfShown = progress;
+                    rest.Set();
+                }
+            });
+            listener.Close();
 
             // the whitelist, the acknowledgement and half the scenario: 2.5 of 3 files
-            while (sync.Tick(out progress, out currentFile, out failedScenarios) == Result.SyncInProgress && progress != 83)
-            {
-                Assert.InRange(progress, 0, 100);
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), "progress never showed the half-read file");
-                Thread.Sleep(10);
-            }
-            Assert.Equal("Case.scn", currentFile);
-            rest.Set();
-            while (sync.Tick(out progress, out currentFile, out failedScenarios) == Result.SyncInProgress)
-                Thread.Sleep(10);
-            listener.Close();
-            Assert.Empty(failedScenarios);
+            Assert.Equal(83, halfShown);
+            Assert.Equal(Result.Ok, run.result);
+            Assert.Equal(2, run.finished.Count);
+            Assert.All(run.finished, r => Assert.Equal(FileDownloader.Result.Succeeded, r.result));
         }
 
         [Theory]
