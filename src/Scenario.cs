@@ -202,7 +202,7 @@ namespace Lannoro.Client
                 }
 
                 // this throws an exception if the format of the string is not as expected
-                var asGuid = new System.Guid(guid);
+                new System.Guid(guid);
 
                 // Convert.ToInt32 throws on a non-numeric value. The general catch below turns
                 // that into CorruptedData.
