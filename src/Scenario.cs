@@ -507,8 +507,8 @@ namespace Lannoro.Client
             StringBuilder sb = new StringBuilder();
             try
             {
-                // Comment.txt is decoded as UTF-8, whatever the variable name says.
-                var comment_utf16 = Encoding.UTF8;
+                // Comment.txt is decoded as UTF-8.
+                var utf8 = Encoding.UTF8;
                 using (ZipFile zip =new ZipFile(scenarioFilename))
                 {
                     zip.Password = Lannoro.Util.GetZipPassword();
@@ -518,14 +518,14 @@ namespace Lannoro.Client
                         byte[] buf = new byte[256];
                         // A stateful Decoder is used so a multi-byte UTF-8 character split across
                         // two 256-byte reads is still decoded correctly.
-                        Decoder decoder = comment_utf16.GetDecoder();
+                        Decoder decoder = utf8.GetDecoder();
                         // Sized for the worst case of one 256-byte buffer, so GetChars never
                         // overflows the char array.
-                        char[] chars = new char[comment_utf16.GetMaxCharCount(buf.Length)];
+                        char[] chars = new char[utf8.GetMaxCharCount(buf.Length)];
                         int read_bytes = 0;
                         do
                         {
-                            read_bytes = file.Read(buf, 0, 256);
+                            read_bytes = file.Read(buf, 0, buf.Length);
                             if (read_bytes > 0)
                             {
                                 int char_count = decoder.GetChars(buf, 0, read_bytes, chars, 0);
