@@ -282,26 +282,26 @@ namespace Lannoro.Client
 	        return new WhitelistSyncArgs(used, removed);
         }
 
-        private BasicScenarioInfo ToBasicScenarioInfo(Scenario v, bool isPatientCase)
+        private BasicScenarioInfo ToBasicScenarioInfo(Scenario scenario, bool isPatientCase)
         {
             var item = new BasicScenarioInfo();
 
             item.isPatientCase = isPatientCase;
-            item.guid = v.guid;
-            item.group = v.group;
-            item.licenseId = v.licenseId;
-            item.revision = v.revision;
-            item.sku = v.sku;
+            item.guid = scenario.guid;
+            item.group = scenario.group;
+            item.licenseId = scenario.licenseId;
+            item.revision = scenario.revision;
+            item.sku = scenario.sku;
 
             if (item.isPatientCase)
             {
-                var info = v.GetPatientCaseInfo();
+                var info = scenario.GetPatientCaseInfo();
 
                 item.patientcaseId = info.id;
                 // The display name is name.guid plus the zipname extension. For example, "Case1",
                 // guid g and "x.zip" give "Case1.g.zip".
-                item.scenarioName = string.Format("{0}.{1}{2}", info.name, info.guid, Path.GetExtension(v.scenarioZipname ?? ""));
-                item.scenarioZipName = v.scenarioZipname;
+                item.scenarioName = string.Format("{0}.{1}{2}", info.name, info.guid, Path.GetExtension(scenario.scenarioZipname ?? ""));
+                item.scenarioZipName = scenario.scenarioZipname;
                 item.scenarioFilenameOnDisk = info.scenarioFilenameOnDisk;
                 item.practice = info.practice;
                 item.expired = info.expired;
@@ -310,14 +310,14 @@ namespace Lannoro.Client
             }
             else
             {
-                var info = v.GetScenarioInfo();
+                var info = scenario.GetScenarioInfo();
 
-                item.scenarioName = string.Format("{0}.{1}{2}", info.name, info.guid, Path.GetExtension(v.scenarioZipname ?? ""));
-                item.scenarioZipName = v.scenarioZipname;
+                item.scenarioName = string.Format("{0}.{1}{2}", info.name, info.guid, Path.GetExtension(scenario.scenarioZipname ?? ""));
+                item.scenarioZipName = scenario.scenarioZipname;
                 item.scenarioFilenameOnDisk = info.scenarioFilenameOnDisk;
 
-                item.materialName = string.Format("{0}.{1}{2}", Path.GetFileNameWithoutExtension(v.materialFilename), v.guid, Path.GetExtension(v.materialZipname ?? ""));
-                item.materialZipName = v.materialZipname;
+                item.materialName = string.Format("{0}.{1}{2}", Path.GetFileNameWithoutExtension(scenario.materialFilename), scenario.guid, Path.GetExtension(scenario.materialZipname ?? ""));
+                item.materialZipName = scenario.materialZipname;
                 // A scenario has material only when the whitelist gave a material zipname.
                 item.hasMaterial = !string.IsNullOrEmpty(item.materialZipName);
                 item.materialFilenameOnDisk = info.materialFilenameOnDisk;
